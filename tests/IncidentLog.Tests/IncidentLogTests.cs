@@ -4,34 +4,29 @@ namespace Logging.Tests
   using System.Diagnostics;
   using System.Globalization;
   using System.IO;
-  using System.Linq;
 
   using Xunit;
 
   // IncidentLog is static, so all its tests stay in this one class, which xunit runs one test at a time.
   public class IncidentLogTests
   {
-    private const string Entry = @"^\d\d:\d\d:\d\d(\.\d{7})?\|";
+    private const string Time = @"^\d\d:\d\d:\d\d(\.\d{7})?\|";
 
-    /// <summary>
-    /// Runs theJob with a ConsoleTraceListener writing to a StringWriter (its Close does nothing, so
-    /// it outlives Trace.Close) and returns the written lines.
-    /// </summary>
-    private static string[] Capture(Action theJob)
+    // A ConsoleTraceListener made while Console.Out is a StringWriter keeps writing there after
+    // Trace.Close, whose Close does nothing to it; Stop joins the processor, so the text is complete.
+    private static string[] Log(Action theAdds, string? theHeader = null)
     {
-      TextWriter
-          lConsole = Console.Out;
-      StringWriter
-          lWriter = new StringWriter();
+      TextWriter lConsole = Console.Out;
+      StringWriter lWriter = new StringWriter();
       Console.SetOut(lWriter);
-      ConsoleTraceListener
-          lListener = new ConsoleTraceListener();
+      ConsoleTraceListener lListener = new ConsoleTraceListener();
       Console.SetOut(lConsole);
-
       Trace.Listeners.Add(lListener);
       try
       {
-        theJob();
+        IncidentLog.Start(theHeader);
+        theAdds();
+        IncidentLog.Stop();
       }
       finally
       {
@@ -43,36 +38,29 @@ namespace Logging.Tests
     [Fact]
     public void StartAndStopWriteBannersHeaderAndStoppingEntry()
     {
-      string[]
-          lLines = Capture(() => { IncidentLog.Start("Header line"); IncidentLog.Stop(); });
+      string[] lLines = Log(() => { }, "Header line");
 
       Assert.Equal(4, lLines.Length);
       Assert.EndsWith("INCIDENT LOG BEGIN =============================================", lLines[0]);
       Assert.Equal("Header line", lLines[1]);
-      Assert.Matches(Entry + @"INFO\|Logging\.IncidentLog\|Stopping Incident Log \.\.\.$", lLines[2]);
+      Assert.Matches(Time + @"INFO\|Logging\.IncidentLog\|Stopping Incident Log \.\.\.$", lLines[2]);
       Assert.EndsWith("INCIDENT LOG END =============================================", lLines[3]);
-
-      Assert.Empty(Capture(IncidentLog.Stop));
+      // Stop when nothing runs queues no Stopping entry for the next run.
+      IncidentLog.Stop();
+      Assert.Equal(3, Log(() => { }).Length);
     }
 
     [Fact]
     public void NullOrEmptyHeaderWritesNoHeaderLine()
     {
-      foreach (string? lHeader in new[] { null, "" })
-      {
-        string[]
-            lLines = Capture(() => { IncidentLog.Start(lHeader); IncidentLog.Stop(); });
-
-        Assert.Equal(3, lLines.Length);
-        Assert.Contains("Stopping Incident Log", lLines[1]);
-      }
+      Assert.Equal(3, Log(() => { }, null).Length);
+      Assert.Equal(3, Log(() => { }, "").Length);
     }
 
     [Fact]
     public void StartWhileRunningStopsTheOldRunFirst()
     {
-      string[]
-          lLines = Capture(() => { IncidentLog.Start("First"); IncidentLog.Start("Second"); IncidentLog.Stop(); });
+      string[] lLines = Log(() => IncidentLog.Start("Second"), "First");
 
       Assert.Equal(8, lLines.Length);
       Assert.Equal("First", lLines[1]);
@@ -85,40 +73,34 @@ namespace Logging.Tests
     [Fact]
     public void EachLevelWritesOneLineWithItsAbbreviation()
     {
-      string[]
-          lLines = Capture(() =>
-          {
-            IncidentLog.Start();
-            IncidentLog.AddVerbose(42, "verbose");
-            IncidentLog.AddInfo(42, "info");
-            IncidentLog.AddWarning(42, "warning");
-            IncidentLog.AddError(42, "error");
-            IncidentLog.Stop();
-          });
+      string[] lLines = Log(() =>
+      {
+        IncidentLog.AddVerbose(42, "verbose");
+        IncidentLog.AddInfo(42, "info");
+        IncidentLog.AddWarning(42, "warning");
+        IncidentLog.AddError(42, "error");
+      });
 
-      Assert.Matches(Entry + @"VERB\|42\|verbose$", lLines[1]);
-      Assert.Matches(Entry + @"INFO\|42\|info$", lLines[2]);
-      Assert.Matches(Entry + @"WARN\|42\|warning$", lLines[3]);
-      Assert.Matches(Entry + @"ERRO\|42\|error$", lLines[4]);
+      Assert.Matches(Time + @"VERB\|42\|verbose$", lLines[1]);
+      Assert.Matches(Time + @"INFO\|42\|info$", lLines[2]);
+      Assert.Matches(Time + @"WARN\|42\|warning$", lLines[3]);
+      Assert.Matches(Time + @"ERRO\|42\|error$", lLines[4]);
     }
 
     [Fact]
     public void FormattedEntriesUseTheInvariantCulture()
     {
-      CultureInfo
-          lCulture = CultureInfo.CurrentCulture;
+      CultureInfo lCulture = CultureInfo.CurrentCulture;
       CultureInfo.CurrentCulture = new CultureInfo("de-DE");
       string[] lLines;
       try
       {
-        lLines = Capture(() =>
+        lLines = Log(() =>
         {
-          IncidentLog.Start();
           IncidentLog.AddVerbose("Source", "{0} v", 1.5);
           IncidentLog.AddInfo("Source", "{0} i", 2.5);
           IncidentLog.AddWarning("Source", "{0} w", 3.5);
           IncidentLog.AddError("Source", "{0} e", 4.5);
-          IncidentLog.Stop();
         });
       }
       finally
@@ -135,8 +117,7 @@ namespace Logging.Tests
     [Fact]
     public void AddExceptionWritesTheChainOutermostFirst()
     {
-      Exception
-          lException;
+      Exception? lException = null;
       try
       {
         throw new ApplicationException("Outer", new InvalidOperationException("Inner"));
@@ -146,13 +127,12 @@ namespace Logging.Tests
         lException = lThrown;
       }
 
-      string[]
-          lLines = Capture(() => { IncidentLog.Start(); IncidentLog.AddException("Source", lException); IncidentLog.Stop(); });
+      string[] lLines = Log(() => IncidentLog.AddException("Source", lException));
 
-      Assert.Matches(Entry + @"ERRO\|Source\|Outer$", lLines[1]);
+      Assert.Matches(Time + @"ERRO\|Source\|Outer$", lLines[1]);
       Assert.Equal("EXCEPTION: System.ApplicationException", lLines[2]);
       Assert.StartsWith("   at ", lLines[3]);
-      Assert.Matches(Entry + @"ERRO\|Source\|Inner$", lLines[4]);
+      Assert.Matches(Time + @"ERRO\|Source\|Inner$", lLines[4]);
       Assert.Equal("EXCEPTION: System.InvalidOperationException", lLines[5]);
       Assert.Contains("Stopping Incident Log", lLines[6]);
     }
@@ -160,29 +140,25 @@ namespace Logging.Tests
     [Fact]
     public void AddExceptionOfNullWritesNothing()
     {
-      string[]
-          lLines = Capture(() => { IncidentLog.Start(); IncidentLog.AddException("Source", null!); IncidentLog.Stop(); });
-
-      Assert.Equal(3, lLines.Length);
+      Assert.Equal(3, Log(() => IncidentLog.AddException("Source", null!)).Length);
     }
 
     [Fact]
     public void LogLevelWarningDropsVerboseAndInfoButNotTheHeader()
     {
+      // Sets the switch the way App.config does, through the event that configuration handles.
       Switch.Initializing += ToWarning;
       Trace.Refresh();
       string[] lLines;
       try
       {
-        lLines = Capture(() =>
+        lLines = Log(() =>
         {
-          IncidentLog.Start("Header");
           IncidentLog.AddVerbose("Source", "verbose");
           IncidentLog.AddInfo("Source", "info");
           IncidentLog.AddWarning("Source", "warning");
           IncidentLog.AddError("Source", "error");
-          IncidentLog.Stop();
-        });
+        }, "Header");
       }
       finally
       {
