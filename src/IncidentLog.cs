@@ -135,7 +135,7 @@ namespace Logging
     /// so 09:15:30 plus 00:02:05.5 gives 09:17:35.5 and timestamps stay monotonic even if the
     /// system clock changes.
     /// </summary>
-    private static readonly TimeSpan mStartingTime = new (DateTime.Now.Hour, DateTime.Now.Minute, DateTime.Now.Second);
+    private static readonly TimeSpan mStartingTime = TimeSpan.FromSeconds(Math.Floor(DateTime.Now.TimeOfDay.TotalSeconds));
     private static readonly TraceSwitch mLevelSwitch = new ("LogLevel",
                                                           "TraceSwitch to set logging level", "Verbose");
     private static void AddEntry(object theSource, TraceLevel theSeverity, string theDescription)
@@ -233,7 +233,7 @@ namespace Logging
           }
         }
       }
-      while (mIncidentLogState!=IncidentLogState.Stopped);
+      while (mIncidentLogState!=IncidentLogState.Stopped || 0 < mIncidentQueue.Count);
 
       Trace.WriteLine(string.Format(CultureInfo.InvariantCulture,
                                    "{0:MM/dd/yyyy HH:mm:ss} INCIDENT LOG END =============================================",
